@@ -343,12 +343,11 @@ namespace twodtgToolsLib
 
 					for (int i = 0 ; i < imageHeight ; i ++ )
 					{
-						// Copies stride bytes per row with one running index, so this assumes the
-						// bitmap's own row stride equals the stride passed in.
-						for (int j = 0 ; j < stride ; j ++ )
+						// Source rows are stride bytes apart, the bitmap's rows bitmapData.Stride.
+						location = i * bitmapData.Stride;
+						for (int j = 0 ; j < imageWidth ; j ++ )
 						{
-							ptr[location] = pImage[location];
-							location ++;
+							ptr[location + j] = pImage[i * stride + j];
 						}
 					}
 

@@ -84,18 +84,22 @@ namespace twodtgToolsLib.Tests
 		}
 
 		[Fact]
-		public void GrayScaleArrayToBitmap24RGBKeepsEveryPixelForAnyStride()
+		public void GrayScaleArrayToBitmapsKeepEveryPixelForAnyStride()
 		{
-			// Pixel (x, y) is 10*y + x + 1 in rows of stride 7, which the bitmap does not use.
+			// Pixel (x, y) is 10*y + x + 1 in rows of stride 7, which neither bitmap uses.
 			byte[] img = new byte[7 * 3];
 			for (int y = 0 ; y < 3 ; y++)
 				for (int x = 0 ; x < 5 ; x++)
 					img[y * 7 + x] = (byte)(10 * y + x + 1);
+			using (var indexed = ToolsLib.GrayScaleArrayToBitmap(img, 5, 3, 7))
 			using (var rgb = ToolsLib.GrayScaleArrayToBitmap24RGB(img, 5, 3, 7))
 			{
 				for (int y = 0 ; y < 3 ; y++)
 					for (int x = 0 ; x < 5 ; x++)
+					{
+						Assert.Equal(Color.FromArgb(10 * y + x + 1, 10 * y + x + 1, 10 * y + x + 1).ToArgb(), indexed.GetPixel(x, y).ToArgb());
 						Assert.Equal(Color.FromArgb(10 * y + x + 1, 10 * y + x + 1, 10 * y + x + 1).ToArgb(), rgb.GetPixel(x, y).ToArgb());
+					}
 			}
 			Assert.Null(ToolsLib.GrayScaleArrayToBitmap24RGB(new byte[10], 5, 3, 7));
 		}
