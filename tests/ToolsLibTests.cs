@@ -97,8 +97,9 @@ namespace twodtgToolsLib.Tests
 				for (int y = 0 ; y < 3 ; y++)
 					for (int x = 0 ; x < 5 ; x++)
 					{
-						Assert.Equal(Color.FromArgb(10 * y + x + 1, 10 * y + x + 1, 10 * y + x + 1).ToArgb(), indexed.GetPixel(x, y).ToArgb());
-						Assert.Equal(Color.FromArgb(10 * y + x + 1, 10 * y + x + 1, 10 * y + x + 1).ToArgb(), rgb.GetPixel(x, y).ToArgb());
+						int grey = Color.FromArgb(img[y * 7 + x], img[y * 7 + x], img[y * 7 + x]).ToArgb();
+						Assert.Equal(grey, indexed.GetPixel(x, y).ToArgb());
+						Assert.Equal(grey, rgb.GetPixel(x, y).ToArgb());
 					}
 			}
 			Assert.Null(ToolsLib.GrayScaleArrayToBitmap24RGB(new byte[10], 5, 3, 7));
