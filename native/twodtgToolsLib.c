@@ -33,15 +33,14 @@ int twodtg_ImageBrightnessAutoReduction(unsigned char **imageSrc, unsigned char 
 		int imageWidth, int imageHeight)
 {
 	long long sum = 0, count = (long long)imageWidth * imageHeight;
-	int i, j, reduction = 0;
+	int i, j, mean, reduction;
 	for (i = 0 ; i < imageHeight ; i++) {
 		for (j = 0 ; j < imageWidth ; j++) {
 			sum += imageSrc[i][j];
 		}
 	}
-	if (count > 0 && sum / count > 128) {
-		reduction = (int)(sum / count) - 128;
-	}
+	mean = count > 0 ? (int)(sum / count) : 0;
+	reduction = mean > 128 ? mean - 128 : 0;
 	twodtg_ImageBrightnessReduction(imageSrc, imageDest, reduction, imageWidth, imageHeight);
 	return reduction;
 }
