@@ -243,7 +243,7 @@ namespace twodtgToolsLib
 		{
 			// fixed内では、ローカル変数のpathではなく、引数のpathをfixedに渡す
 			// C側の文字列として渡すので終端の\0を付ける
-			fixed (byte * bytePath = System.Text.Encoding.ASCII.GetBytes(path + "\0"))
+			fixed (byte * bytePath = System.Text.Encoding.UTF8.GetBytes(path + "\0"))
 			{
 				// The native side reports success as 0, so any other return becomes false.
 				return SaveBmp_(bytePath,image,imageWidth,imageHeight) == 0;

@@ -47,10 +47,10 @@ namespace twodtgToolsLib.Tests
 		[Fact]
 		public unsafe void SaveBmpReadsBackAndFailsOnMissingFolder()
 		{
-			// Width 5 rows are padded to 8 in the file.
+			// Width 5 rows are padded to 8 in the file, whose name is not ASCII.
 			byte[] img = new byte[5 * 2];
 			for (int i = 0 ; i < img.Length ; i++) img[i] = (byte)(i * 25);
-			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "画像.bmp");
 			fixed (byte* p = img)
 			{
 				byte** rows = stackalloc byte*[2];
