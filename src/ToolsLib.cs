@@ -409,14 +409,19 @@ namespace twodtgToolsLib
 			}
 			catch(System.Exception)
 			{
-				// Any failure while writing pixels gives null instead of a partly written bitmap;
-				// the finally block still unlocks.
+				// Any failure while writing pixels gives null instead of a partly written bitmap,
+				// which is unlocked and disposed here so that it does not leak.
+				bmp.UnlockBits(bitmapData);
+				bmp.Dispose();
+				bmp = null;
 				return null;
 			}
 			finally
 			{
-				//アンロックしないとVisualStudioが異常終了する。
-				bmp.UnlockBits(bitmapData);
+				if (bmp != null) {
+					//アンロックしないとVisualStudioが異常終了する。
+					bmp.UnlockBits(bitmapData);
+				}
 			}
 			return bmp;
 		}
