@@ -32,15 +32,11 @@ namespace twodtgToolsLib
 			int imageWidth,		// 画像の幅[ピクセル]
 			int imageHeight);	// 画像の高さ[ピクセル]
 
-		/// <summary>
-		/// Same managed name as the fixed reduction import, told apart by having no reduction
-		/// argument and returning int.
-		/// </summary>
 		[DllImport(LibName
 			  ,EntryPoint="twodtg_ImageBrightnessAutoReduction"
 			  ,CallingConvention=CallingConvention.StdCall
 		)]
-		internal unsafe static extern int ImageBrightnessReduction_(		// 明るさ減算(Android向け HTC Desire HDでカメラで撮った写真がまぶしいので)
+		internal unsafe static extern int ImageBrightnessAutoReduction_(		// 明るさ減算(Android向け HTC Desire HDでカメラで撮った写真がまぶしいので)
 			byte** imageSrc,	// 入力画像データ配列へのポインタの配列
 			byte** imageDest,	// 出力画像データ配列へのポインタの配列
 			int imageWidth,		// 画像の幅[ピクセル]
@@ -226,7 +222,7 @@ namespace twodtgToolsLib
 				{
 					// Returns the value from the automatic native entry point, which this wrapper
 					// passes on unchanged.
-					return ImageBrightnessReduction_(ptrImageSrc,ptrImageDest,imageWidth,imageHeight);
+					return ImageBrightnessAutoReduction_(ptrImageSrc,ptrImageDest,imageWidth,imageHeight);
 				}
 			}
 
